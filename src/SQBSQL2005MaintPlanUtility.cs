@@ -4,6 +4,7 @@ using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.Dts.Runtime;
 using Microsoft.SqlServer.Dts.Tasks.ExecuteSQLTask;
+using Sequence = Microsoft.SqlServer.Dts.Runtime.Sequence;	// the newer SMO package has a Sequence of its own
 using System.Collections.Generic;
 using System.ComponentModel;
 
