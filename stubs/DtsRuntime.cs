@@ -100,13 +100,17 @@ namespace Microsoft.SqlServer.Dts.Runtime {
 		private static readonly ConcurrentDictionary<string, Package> s_packages = new ConcurrentDictionary<string, Package>();
 
 		public static void Save(string serverName, string packagePath, Package package) {
-			s_packages[serverName + "|" + packagePath] = (Package)DeepCopy(package, new Dictionary<object, object>(ReferenceEqualityComparer.Instance));
+			s_packages[serverName + "|" + packagePath] = Copy(package);
 		}
 
 		public static Package Load(string serverName, string packagePath) {
 			if (!s_packages.TryGetValue(serverName + "|" + packagePath, out Package package)) {
 				throw new InvalidOperationException("The package \"" + packagePath + "\" was not found on server \"" + serverName + "\".");
 			}
+			return Copy(package);
+		}
+
+		private static Package Copy(Package package) {
 			return (Package)DeepCopy(package, new Dictionary<object, object>(ReferenceEqualityComparer.Instance));
 		}
 
