@@ -159,7 +159,7 @@ namespace SQBSQL2005InterOp {
 
 				// Plans are loaded from the Maintenance Plans folder on the server, using the same
 				// login as the connection.
-				Package plan = srvApp.LoadFromSqlServer((@"Maintenance Plans\" + planName), m_server, m_sqlLogin, m_sqlPassword, null);
+				Package plan = srvApp.LoadFromSqlServer(@"Maintenance Plans\" + planName, m_server, m_sqlLogin, m_sqlPassword, null);
 				if (plan != null) {
 					foreach (Executable executable in plan.Executables) {
 						planStatus |= IdentifyBackupTasks(executable);
@@ -193,7 +193,7 @@ namespace SQBSQL2005InterOp {
 				else {
 					srvConn = new ServerConnection(m_server, m_sqlLogin, m_sqlPassword);
 				}
-				Package plan = srvApp.LoadFromSqlServer((@"Maintenance Plans\" + planName), m_server, m_sqlLogin, m_sqlPassword, null);
+				Package plan = srvApp.LoadFromSqlServer(@"Maintenance Plans\" + planName, m_server, m_sqlLogin, m_sqlPassword, null);
 				if (plan != null) {
 					// The plan wrapper needs its own server connection to save the changed
 					// package.
@@ -251,9 +251,9 @@ namespace SQBSQL2005InterOp {
 						// The new task is added to the same collection as the native task, so
 						// constraints in that sequence can refer to it.
 						Executable newExecutable = executables.Add("Microsoft.SqlServer.Management.DatabaseMaintenance.DbMaintenanceTSQLExecuteTask, Microsoft.SqlServer.MaintenancePlanTasks, Version=9.0.242.0, Culture=neutral, PublicKeyToken=89845dcd8080cc91");
-						(((newExecutable as TaskHost)).Name) = "SQL Backup - " + (taskHost.Name);
+						(newExecutable as TaskHost).Name = "SQL Backup - " + taskHost.Name;
 
-						DbMaintenanceTSQLExecuteTask sqlTask = ((newExecutable as TaskHost)).InnerObject as DbMaintenanceTSQLExecuteTask;
+						DbMaintenanceTSQLExecuteTask sqlTask = (newExecutable as TaskHost).InnerObject as DbMaintenanceTSQLExecuteTask;
 						// The new task uses the same connection as the backup task it replaces.
 						sqlTask.TaskConnectionName = backupTask.TaskConnectionName;
 						// The "[%1]" text, brackets included, is replaced by the list, e.g. "[db1,
