@@ -46,7 +46,7 @@ namespace SQBSQL2005InterOp {
 			m_sqlPassword = sqlPassword;
 		}
 
-		// Exposed propeties
+		// Exposed properties
 
 		public string Server {
 			get { return m_server; }
@@ -293,9 +293,9 @@ namespace SQBSQL2005InterOp {
 				foreach (PrecedenceConstraint constraint in sequenceExecutable.PrecedenceConstraints) {
 					bool constraintRebuilt = false;
 
-					// if the precedence executable of the contraint points to a replaced executable, then rebuild the constraint
+					// if the precedence executable of the constraint points to a replaced executable, then rebuild the constraint
 					if (m_executableMap.ContainsKey(constraint.PrecedenceExecutable)) {
-						// t drill down to the last replacement executable
+						// drill down to the last replacement executable
 						Executable precedenceExecutable = m_executableMap[constraint.PrecedenceExecutable];
 						// This follows the chain of replacements to the last one, so the new
 						// constraint always points at a task that is still enabled.
@@ -321,7 +321,7 @@ namespace SQBSQL2005InterOp {
 
 					// if the constrained executable of the constraint points to a replaced executable, then rebuild the constraint
 					if (!constraintRebuilt && m_executableMap.ContainsKey(constraint.ConstrainedExecutable)) {
-						// t drill down to the last replacement executable
+						// drill down to the last replacement executable
 						Executable constrainedExecutable = m_executableMap[constraint.ConstrainedExecutable];
 						while (m_executableMap.ContainsKey(constrainedExecutable)) {
 							constrainedExecutable = m_executableMap[constrainedExecutable];
